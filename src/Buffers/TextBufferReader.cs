@@ -137,9 +137,9 @@ namespace Json.Buffers
 
             string str;
 
-            if (_pos == 0)
+            if (_pos == _length)
             {
-                str = _buf.ToString();
+                str = string.Empty;
             }
             else
             {

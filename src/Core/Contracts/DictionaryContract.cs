@@ -112,16 +112,16 @@ namespace Json.Core.Contracts
 					KeyValuePair<string, object> item = reader[i];
 					var k = keyHandler == null ? item.Key :
 					                          TypeUtils.Cast(keyHandler, item.Key);
-					var v = valueHandler == null ? item.Value :
+					var vc = valueHandler == null ? item.Value :
 					                            TypeUtils.Cast(valueHandler, item.Value);
 
 					try {
-						col.Add(k, v);
+						col.Add(k, vc);
 					}
 					catch (Exception ex) {
 						// The key's runtime type is logged before rethrowing so the failing
 						// key/value combination can be seen in the warning.
-						JsonMain.WarningOccured(string.Format(
+						JsonMain.RaiseWarningOccured(string.Format(
 						                                "{0}\r\n{1}", k.GetType(), ex));
 						throw;
 					}

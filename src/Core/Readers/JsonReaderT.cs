@@ -159,9 +159,9 @@ namespace Json.Core.Readers
 		}
 
 		private JsonToken NextToken() {
-			char ch;
+			char ch = '\0';
 			
-			do {
+			for (; _pos < _length; _pos++) {
 				ch = Read(_pos);				
 				// Stops at the first character that is not a space, tab, newline or carriage
 				// return. Running past the end leaves _pos equal to _length, which is reported as
@@ -170,7 +170,6 @@ namespace Json.Core.Readers
 					break;
 				}
 			}
-			while (++_pos < _length);
 			
 			if (_pos == _length) {
 				throw new JsonException("Reached end of JSON text unexpectedly");

@@ -156,7 +156,7 @@ namespace Json.Core.Utils
 
         public static object Cast(TypeHandler info, object value)
         {
-            // Null passes straight through only for classes and Nullable<T>. For other value
+            // Null passes straight through only for reference types and Nullable<T>. For other value
             // types, null goes to the parser.
             if (value == null && info.IsNullableType)
             {
@@ -168,7 +168,7 @@ namespace Json.Core.Utils
 
         private static void BuildTypeHandler(TypeHandler handler, Type type)
         {
-            handler.IsNullableType = type.IsClass || Nullable.GetUnderlyingType(type) != null;
+            handler.IsNullableType = !type.IsValueType || Nullable.GetUnderlyingType(type) != null;
             handler.Parse = BuildParser(type);
         }
 

@@ -90,7 +90,7 @@ namespace Json.Core.Writers
 
             // Reference types get a wrapper that writes null, because raw writers are not called
             // with null values.
-            if( type.IsClass )
+            if( !type.IsValueType )
                 return MakeWriter_Class( type );
 
             return GetRawWriter( type );
@@ -117,7 +117,7 @@ namespace Json.Core.Writers
 
         static Action<StringBuilder, object> MakeWriter_Class( Type type )
         {
-            if( !type.IsClass )
+            if( type.IsValueType )
                 throw new Exception( "should be class" );
 
             var writer = GetRawWriter( type );

@@ -90,7 +90,7 @@ namespace Json.Core.Writers
 
 			// Reference types get a wrapper that writes null, since raw writers are not called
 			// with null.
-			if( type.IsClass )
+			if( !type.IsValueType )
 				return MakeWriter_Class( type );
 
 			return GetRawWriter( type );
@@ -117,7 +117,7 @@ namespace Json.Core.Writers
 
 		static Action<TextBuffer, object> MakeWriter_Class( Type type )
 		{
-			if( !type.IsClass )
+			if( type.IsValueType )
 				throw new Exception( "Should be class" );
 
 			var writer = GetRawWriter( type );
@@ -210,29 +210,29 @@ namespace Json.Core.Writers
             if( nullable )
                 throw new ArgumentException( "Nullable type must be processed by JSON non raw writer" );
 
-            object writer = null;
+            Action<TextBuffer, object> writer = null;
 
             try
             {
-                // Writers that are typed per value are kept as object here, and the cast at the
-                // end decides whether they fit the shared signature.
+                // Each writer takes the value as object and unboxes or casts it for the contract
+                // method of its type.
                 if( type == typeof( string ) )
-                    writer = new Action<TextBuffer, string>( StringContract.WriteString );
+                    writer = ( json, obj ) => StringContract.WriteString( json, ( string )obj );
 
                 else if( type == typeof( char[] ) )
-                    writer = new Action<TextBuffer, char[]>( StringContract.WriteCharArray );
+                    writer = ( json, obj ) => StringContract.WriteCharArray( json, ( char[] )obj );
 
                 else if( type == typeof( TextBuffer ) )
-                    writer = new Action<TextBuffer, TextBuffer>( StringContract.WriteTextBuffer );
+                    writer = ( json, obj ) => StringContract.WriteTextBuffer( json, ( TextBuffer )obj );
 
                 else if( type == typeof( char ) )
-                    writer = new Action<TextBuffer, char>( StringContract.WriteChar );
+                    writer = ( json, obj ) => StringContract.WriteChar( json, ( char )obj );
 
                 else if( type == typeof( Guid ) )
-                    writer = new Action<TextBuffer, Guid>( GuidContract.Write );
+                    writer = ( json, obj ) => GuidContract.Write( json, ( Guid )obj );
 
                 else if( type == typeof( bool ) )
-                    writer = new Action<TextBuffer, bool>( BoolContract.Write );
+                    writer = ( json, obj ) => BoolContract.Write( json, ( bool )obj );
 
                 else if( type == typeof( int )
                     || type == typeof( long )
@@ -248,17 +248,20 @@ namespace Json.Core.Writers
                     || type == typeof( float ) )
                     writer = new Action<TextBuffer, object>( NumberContract.WriteDouble<object> );
 
+                else if( type == typeof( decimal ) )
+                    writer = ( json, obj ) => NumberContract.WriteDecimal( json, ( decimal )obj );
+
                 else if( type == typeof( DateTime ) )
-                    writer = new Action<TextBuffer, DateTime>( DateTimeContract.Write );
+                    writer = ( json, obj ) => DateTimeContract.Write( json, ( DateTime )obj );
 
                 else if( type == typeof( TimeSpan ) )
-                    writer = new Action<TextBuffer, TimeSpan>( DateTimeContract.WriteTimeSpan );
+                    writer = ( json, obj ) => DateTimeContract.WriteTimeSpan( json, ( TimeSpan )obj );
 
                 else if( type.IsEnum )
-                    writer = Delegate.CreateDelegate( typeof( Action<TextBuffer, object> ), typeof( EnumContract ).GetMethod( "WriteEnum" ) );
+                    writer = EnumContract.Write;
 
                 else if( type == typeof( byte[] ) )
-                    writer = new Action<TextBuffer, byte[]>( ArrayContract.Write );
+                    writer = ( json, obj ) => ArrayContract.Write( json, ( byte[] )obj );
                 
                 else if( typeof( System.Collections.IDictionary ).IsAssignableFrom( type ) )
                     return DictionaryContract.MakeWriter( type );
