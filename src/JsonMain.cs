@@ -48,25 +48,29 @@ namespace Json
         public static string? ToJsonStr(this object? obj, bool ignoreNames = false)
         {
             // IgnoreNames is thread-static, so the flag affects only calls on this thread. It is
-            // cleared again after the call.
+            // cleared again after the call, also when the call fails.
             IgnoreNames = ignoreNames;
-
-            var result = JsonCore.SerializeStr(obj);
-
-            IgnoreNames = false;
-
-            return result;
+            try
+            {
+                return JsonCore.SerializeStr(obj);
+            }
+            finally
+            {
+                IgnoreNames = false;
+            }
         }
 
         public static T? FromJsonStr<T>(this string json, bool ignoreNames = false)
         {
             IgnoreNames = ignoreNames;
-
-            var result = (T?)FromJsonStr(json, typeof(T));
-
-            IgnoreNames = false;
-
-            return result;
+            try
+            {
+                return (T?)FromJsonStr(json, typeof(T));
+            }
+            finally
+            {
+                IgnoreNames = false;
+            }
         }
 
         public static object? FromJsonStr(this string json, Type type)

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Json;
+using Json.Buffers;
 using Xunit;
 
 namespace Json.Tests
@@ -126,6 +127,16 @@ namespace Json.Tests
             Assert.True(At(json, "Shallow").ContainsKey("B"));
             // The same constraints with JSON names afterwards still skip by key.
             Assert.False(At(Parsed.ReadObj(Outer.Make().ToJsonStr()), "Cut").ContainsKey("b"));
+        }
+
+        [Fact]
+        public void ClrNames_EndWithTheCall_EvenWhenItFails()
+        {
+            Assert.Throws<JsonException>(() => new Loose { Table = new System.Collections.Hashtable() }.ToJsonStr(true));
+            Assert.Throws<JsonException>(() => "{\"a\":".FromJsonStr<Inner>(true));
+            Assert.Contains("\"b\":2", Parsed.Write("ToJson", Inner.Make()));
+            using (var buffer = new TextBuffer("{\"b\":2}"))
+                Assert.Equal(2, buffer.FromJson<Inner>().B);
         }
 
         [Fact]
