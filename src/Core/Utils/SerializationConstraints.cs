@@ -79,9 +79,12 @@ namespace Json.Core.Utils
             return Members.Where(m => _level < m.Value).Select(m => m.Key);
         }
 
+        /// <summary>
+        /// Asked on every typed writer lookup, so an empty context answers at once.
+        /// </summary>
         public static bool IsAnythingSkipped()
         {
-            return Active().Any();
+            return Members.Count > 0 && Active().Any();
         }
 
         /// <summary>
