@@ -150,6 +150,8 @@ namespace Json.Buffers
         public override bool CanRead => Stream?.CanRead == true;
         public override bool CanSeek => Stream?.CanSeek == true;
         public override bool CanTimeout => Stream?.CanTimeout == true;
+        public override int ReadTimeout { get => (Stream ?? throw new InvalidOperationException()).ReadTimeout; set => (Stream ?? throw new InvalidOperationException()).ReadTimeout = value; }
+        public override int WriteTimeout { get => (Stream ?? throw new InvalidOperationException()).WriteTimeout; set => (Stream ?? throw new InvalidOperationException()).WriteTimeout = value; }
         /// <summary>
         /// With no wrapped stream, writes only feed the hash, so a HashWriteStream can serve as a
         /// pure hashing sink.

@@ -144,7 +144,7 @@ namespace Json.Buffers
 
         public TextBufferA Append(string str)
         {
-            return Append(str, 0, str.Length);
+            return Append(str, 0, str?.Length ?? 0);
         }
 
         public TextBufferA Append(string str, int index, int count)
@@ -250,13 +250,18 @@ namespace Json.Buffers
             }
         }
 
+        /// <summary>
+        /// A buffer already in the pool is not added again, so a second Dispose cannot have it
+        /// handed out twice.
+        /// </summary>
         public static void Return(TextBufferA buf)
         {
             // Only the length resets; the array and its capacity are kept.
             buf.Clear();
 
             lock (_lock)
-                _pool.Add(buf);
+                if (!_pool.Contains(buf))
+                    _pool.Add(buf);
         }
     }
 }

@@ -189,9 +189,13 @@ namespace Json.Tests
             Assert.Equal(expected, buf.ToString());
 
             buf.Dispose();
+            buf.Dispose();
             var again = TextBufferA.Take();
             Assert.Same(buf, again);
             Assert.Equal(0, again.Length);
+            var other = TextBufferA.Take();
+            Assert.NotSame(again, other);
+            other.Dispose();
             again.Dispose();
         }
 
@@ -272,6 +276,19 @@ namespace Json.Tests
             Assert.Equal(Data, output.ToArray());
             Assert.Equal(expected, write.GetHash());
             Assert.Equal(Convert.ToHexStringLower(MD5.HashData(Data)), HashOf(new Md5WriteStream(null)));
+
+            var timed = new Md5ReadStream(new TimedStream());
+            Assert.True(timed.CanTimeout);
+            timed.ReadTimeout = 5;
+            timed.WriteTimeout = 6;
+            Assert.Equal((5, 6), (timed.ReadTimeout, timed.WriteTimeout));
+        }
+
+        class TimedStream : MemoryStream
+        {
+            public override bool CanTimeout => true;
+            public override int ReadTimeout { get; set; }
+            public override int WriteTimeout { get; set; }
         }
 
         static string HashOf(HashWriteStream sink)

@@ -119,6 +119,17 @@ namespace Json.Tests
             Assert.Contains("System.String", warnings[0].ToString());
         }
 
+        public abstract class Shape
+        {
+        }
+
+        [Fact]
+        public void AbstractItemType_FailsEveryTime()
+        {
+            Assert.Throws<JsonException>(() => "[{}]".FromJsonStr<List<Shape>>());
+            Assert.Throws<JsonException>(() => "[{}]".FromJsonStr<List<Shape>>());
+        }
+
         [Theory]
         [InlineData("{\"a\":1")]
         [InlineData("{\"a\" 1}")]

@@ -125,7 +125,17 @@ namespace Json.Core.Utils
                     handler = new TypeHandler { Type = type };
                     typeToTypeHandlerImpl.TryAdd(type, handler);
 
-                    BuildTypeHandler(handler, type);
+                    try
+                    {
+                        BuildTypeHandler(handler, type);
+                    }
+                    catch
+                    {
+                        // A handler that failed to build leaves the Impl cache, so no later
+                        // lookup hands it out without a parser.
+                        typeToTypeHandlerImpl.TryRemove(type, out _);
+                        throw;
+                    }
                     // It goes into the public cache only after Parse is set, so callers outside
                     // the build never see a handler without a parser.
                     typeToTypeHandler.TryAdd(type, handler);
