@@ -236,7 +236,7 @@ namespace Json.Core.Readers
 		/// <summary>
 		/// Returns the built string and clears the builder
 		/// </summary>
-		/// <returns>strin result</returns>
+		/// <returns>string result</returns>
 		string StrResult(){
 			var s=_sb.ToString();
 			// Clears the shared builder so the next string starts empty.
@@ -263,14 +263,14 @@ namespace Json.Core.Readers
 			// Any character above a space counts as part of the number. Only ',', '}', ']',
 			// whitespace or control characters end it, so the number text is not validated.
 			for ( ; _pos < _length; _pos++) {
-				char car = Read(_pos);
-				switch (car) {
+				char ch = Read(_pos);
+				switch (ch) {
 				case ',':
 				case '}':
 				case ']':
 					break;
 				default:
-					if (car > ' ') {
+					if (ch > ' ') {
 						continue;
 					}
 					break;
@@ -317,19 +317,18 @@ namespace Json.Core.Readers
 				case '/':
 					StrAppend('/');
 					break;				
-				case 'a': StrAppend((char) '\a'); break;
-				case 'b': StrAppend((char) '\b'); break;
-				case 'f': StrAppend((char) '\f'); break;
-				case 'n': StrAppend((char) '\n'); break;
-				case 'r': StrAppend((char) '\r'); break;
-				case 't': StrAppend((char) '\t'); break;
-				case 'v': StrAppend((char) '\v'); break;
+				case 'a': StrAppend('\a'); break;
+				case 'b': StrAppend('\b'); break;
+				case 'f': StrAppend('\f'); break;
+				case 'n': StrAppend('\n'); break;
+				case 'r': StrAppend('\r'); break;
+				case 't': StrAppend('\t'); break;
+				case 'v': StrAppend('\v'); break;
 				case '0': StrAppend('\0'); break;
 				case 'u': //Parse UTF16 Hexadecimal Escapes e.g '\u0041'
 					int remainingLength = _length - _pos;
 					if (remainingLength >= 4) {
-						var unicodeString = ParseUnicode(Read(_pos),Read(_pos+1),Read(_pos+2),Read(_pos+3));
-						StrAppend((char)unicodeString);
+						StrAppend((char)ParseUnicode(Read(_pos),Read(_pos+1),Read(_pos+2),Read(_pos+3)));
 						_pos += 4;
 					}
 					break;
@@ -347,17 +346,17 @@ namespace Json.Core.Readers
 			var multipliedB2 = ParseSingleChar(c3, 0x10);
 			var multipliedB1 = ParseSingleChar(c4, 1);
 
-			return (uint)(multipliedB4 + multipliedB3 + multipliedB2 + multipliedB1);
+			return multipliedB4 + multipliedB3 + multipliedB2 + multipliedB1;
 		}
 
-		private static uint ParseSingleChar(char c1, uint multipliyer) {
+		private static uint ParseSingleChar(char c1, uint multiplier) {
 			uint p1;
 			if (c1 >= '0' && c1 <= '9')
-				p1 = (uint)(c1 - '0') * multipliyer;
+				p1 = (uint)(c1 - '0') * multiplier;
 			else if (c1 >= 'A' && c1 <= 'F')
-				p1 = (uint)((c1 - 'A') + 10) * multipliyer;
+				p1 = (uint)((c1 - 'A') + 10) * multiplier;
 			else if (c1 >= 'a' && c1 <= 'f')
-				p1 = (uint)((c1 - 'a') + 10) * multipliyer;
+				p1 = (uint)((c1 - 'a') + 10) * multiplier;
 			else
 				p1 = 0;
 			return p1;
