@@ -46,11 +46,11 @@ namespace Json.Core.Contracts
 		                                                       TypeHandler handlerKey,
 		                                                       TypeHandler handlerValue) {
 			var ctor = TypeUtils.GetCreator(type);
-			var writer = new GenericParser(v => {
-				var reader = (List<KeyValuePair<string, object>>)v;
+			var parser = new GenericParser(v => {
+				var entries = (List<KeyValuePair<string, object>>)v;
 				var col = (IDictionary)ctor();
-				for (int n = 0; n < reader.Count; n++) {
-					KeyValuePair<string, object> item = reader[n];
+				for (int n = 0; n < entries.Count; n++) {
+					KeyValuePair<string, object> item = entries[n];
 					var k = TypeUtils.Cast(handlerKey, item.Key);
 					var vc = TypeUtils.Cast(handlerValue, item.Value);
 					// IDictionary.Add throws on a duplicate key, so a JSON object with a repeated
@@ -60,7 +60,7 @@ namespace Json.Core.Contracts
 
 				return col;
 			});
-			return writer;
+			return parser;
 		}
 
 		/// <summary>
@@ -70,11 +70,11 @@ namespace Json.Core.Contracts
 		public static GenericParser MakeDictionaryParser(Type type,
 		                                                       TypeHandler handlerValue) {
 			var ctor = TypeUtils.GetCreator(type);
-			var writer = new GenericParser(v => {
-				var reader = (List<KeyValuePair<string, object>>)v;
+			var parser = new GenericParser(v => {
+				var entries = (List<KeyValuePair<string, object>>)v;
 				var col = (IDictionary)ctor();
-				for (var n = 0; n < reader.Count; n++) {
-					var item = reader[n];
+				for (var n = 0; n < entries.Count; n++) {
+					var item = entries[n];
 					var k = item.Key;
 					var vc = TypeUtils.Cast(handlerValue, item.Value);
 					col.Add(k, vc);
@@ -82,7 +82,7 @@ namespace Json.Core.Contracts
 
 				return col;
 			});
-			return writer;
+			return parser;
 		}
 
 		/// <summary>
@@ -92,14 +92,14 @@ namespace Json.Core.Contracts
 		public static GenericParser MakeDictionaryParser(Type type) {
 			var ctor = TypeUtils.GetCreator(type);
 			var parser = new GenericParser(v => {
-				var reader = (List<KeyValuePair<string, object>>)v;
+				var entries = (List<KeyValuePair<string, object>>)v;
 				var col = (IDictionary)ctor();
-				var col_type = col.GetType();
+				var colType = col.GetType();
 				TypeHandler keyHandler = null;
 				TypeHandler valueHandler = null;
 				// If the type implements no IDictionary<,> both handlers stay null and raw strings
 				// and values are added as parsed.
-				foreach (Type @interface in col_type.GetInterfaces()) {
+				foreach (Type @interface in colType.GetInterfaces()) {
 					if (!@interface.IsGenericType) { continue; }
 					if (@interface.GetGenericTypeDefinition() == typeof(IDictionary<,>)) {
 						var genericArguments = @interface.GetGenericArguments();
@@ -108,8 +108,8 @@ namespace Json.Core.Contracts
 						break;
 					}
 				}
-				for (int i = 0; i < reader.Count; i++) {
-					KeyValuePair<string, object> item = reader[i];
+				for (int i = 0; i < entries.Count; i++) {
+					KeyValuePair<string, object> item = entries[i];
 					var k = keyHandler == null ? item.Key :
 					                          TypeUtils.Cast(keyHandler, item.Key);
 					var vc = valueHandler == null ? item.Value :
@@ -140,11 +140,11 @@ namespace Json.Core.Contracts
 		                    "emergency mode will be used: " +
 		                    ToDictionaryName(keyHandler, valueHandler));
                     }
-                    // The fallback receives the same instance and the full reader list, restarting
+                    // The fallback receives the same instance and the full entries list, restarting
                     // from index 0, so entries already stored would collide with its own Adds
                     // unless the count stayed at zero.
                     return ParseDictionaryInEmergencyMode(col,
-	                                                       keyHandler, valueHandler, reader);
+	                                                       keyHandler, valueHandler, entries);
 				} // for
 
 				return col;
@@ -155,13 +155,13 @@ namespace Json.Core.Contracts
 		private static IDictionary
 			ParseDictionaryInEmergencyMode(IDictionary col,
 			                                TypeHandler keyHandler, TypeHandler valueHandler,
-			                                List<KeyValuePair<string, object>> reader) {
+			                                List<KeyValuePair<string, object>> entries) {
 			// Only Dictionary<int,long> and Dictionary<int,int> have a fallback; any other type
 			// throws below.
 			if (TryParseDictionaryInEmergencyMode<int, long>(
-				col, keyHandler, valueHandler, reader) ||
+				col, keyHandler, valueHandler, entries) ||
 			    TryParseDictionaryInEmergencyMode<int, int>(
-				    col, keyHandler, valueHandler, reader)) { return col; }
+				    col, keyHandler, valueHandler, entries)) { return col; }
 
 			throw new ApplicationException(
 				"Emergency parser for the type is not supported: " +
@@ -172,13 +172,13 @@ namespace Json.Core.Contracts
 	        TryParseDictionaryInEmergencyMode<TKey, TValue>(
 		        IDictionary col,
 		        TypeHandler keyHandler, TypeHandler valueHandler,
-		        List<KeyValuePair<string, object>> reader) {
+		        List<KeyValuePair<string, object>> entries) {
 	        // Returns false when the instance is not exactly this closed Dictionary type, letting
 	        // the caller try the next pair.
 	        var d = col as Dictionary<TKey, TValue>;
 	        if (d == null) { return false; }
-	        for (var i = 0; i < reader.Count; i++) {
-		        KeyValuePair<string, object> item = reader[i];
+	        for (var i = 0; i < entries.Count; i++) {
+		        KeyValuePair<string, object> item = entries[i];
 		        var k = keyHandler == null ? item.Key :
 		                                  TypeUtils.Cast(keyHandler, item.Key);
 		        var v = valueHandler == null ? item.Value :
