@@ -35,8 +35,7 @@ namespace Json.Core.Contracts {
                     // Parsing stops at the first '.', truncating toward zero: "-12.9" yields -12;
                     // an exponent is not handled.
                     case '.':
-                        var r = neg ? -result : result;
-                        return r;
+                        return neg ? -result : result;
                     default:
                         result *= 10;
                         result += c - '0';
@@ -78,7 +77,7 @@ namespace Json.Core.Contracts {
         {
             // Decimal uses "G", which keeps all stored digits and trailing zeros, e.g. 1.50m
             // writes as 1.50.
-            var s = ((IFormattable)obj).ToString("G", NumberFormatInfo.InvariantInfo);
+            var s = obj.ToString("G", NumberFormatInfo.InvariantInfo);
             json.Append(s, 0, 0);
         }
 
@@ -109,7 +108,7 @@ namespace Json.Core.Contracts {
         public static void WriteDecimalStr(System.Text.StringBuilder json, object decimalObj)
         {
             var obj = (decimal) decimalObj;
-            var s = ((IFormattable)obj).ToString("G", NumberFormatInfo.InvariantInfo);
+            var s = obj.ToString("G", NumberFormatInfo.InvariantInfo);
             json.Append(s);
         }
     } // class NumberContract

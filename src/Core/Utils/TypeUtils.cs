@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
 using Json.Buffers;
 using Json.Core.Contracts;
@@ -185,7 +186,6 @@ namespace Json.Core.Utils
         private static GenericParser BuildParser(Type type)
         {
             Type baseType;
-            GenericParser parser = null;
 
             // Nullable<T> is unwrapped first, so int? is read with the int parser.
             if ((baseType = Nullable.GetUnderlyingType(type)) != null)
@@ -212,7 +212,7 @@ namespace Json.Core.Utils
 
             if (type.IsEnum)
             {
-                return parser ?? (value => EnumContract.CreateEnum(type, (string) value));
+                return (value => EnumContract.CreateEnum(type, (string) value));
             }
 
             if (type == typeof (string))
@@ -610,7 +610,7 @@ namespace Json.Core.Utils
             if (attribute.Tags != null)
             {
                 var tagString = attribute.Tags.Split(',');
-                return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(tagString, s => s.Trim()), s => s != string.Empty));
+                return tagString.Select(s => s.Trim()).Where(s => s != string.Empty).ToArray();
             }
             return null;
         }
