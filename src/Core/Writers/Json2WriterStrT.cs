@@ -84,8 +84,7 @@ namespace Json.Core.Writers
             // A Nullable<T> gets a wrapper that writes null for an empty value and otherwise uses
             // the raw writer of T.
             Type underlyingType = Nullable.GetUnderlyingType( type );
-            bool nullable = (underlyingType != null);
-            if( nullable )
+            if( underlyingType != null )
                 return MakeWriter_Nullable( type, underlyingType );
 
             // Reference types get a wrapper that writes null, because raw writers are not called
@@ -155,8 +154,7 @@ namespace Json.Core.Writers
         /// </summary>
         static Action<StringBuilder, object> MakeObjRootWriter( Type type )
         {
-            Action<StringBuilder, object> writer = GetRawWriter( type );
-            return writer;
+            return GetRawWriter( type );
         }
 
         static readonly object WriterMakerLock = new object();
@@ -282,9 +280,7 @@ namespace Json.Core.Writers
         /// </summary>
         static Action<StringBuilder, object> MakeRawWriter( Type type )
         {
-            Type underlyingType = Nullable.GetUnderlyingType( type );
-            bool nullable = (underlyingType != null);
-            if( nullable )
+            if( Nullable.GetUnderlyingType( type ) != null )
                 throw new ArgumentException( "Nullable type must be processed by JSON non raw writer" );
 
             Action<StringBuilder, object> writer = null;

@@ -83,9 +83,7 @@ namespace Json.Core.Writers
 
 		static Action<TextBuffer, object> MakeWriter( Type type )
 		{
-			Type underlyingType = Nullable.GetUnderlyingType( type );
-			bool nullable = (underlyingType != null);
-			if( nullable )
+			if( Nullable.GetUnderlyingType( type ) != null )
 				return MakeWriter_Nullable( type );
 
 			// Reference types get a wrapper that writes null, since raw writers are not called
@@ -156,9 +154,7 @@ namespace Json.Core.Writers
 
 		static Action<TextBuffer, object> MakeObjRootWriter( Type type )
 		{
-			Action<TextBuffer, object> writer = GetRawWriter( type );
-
-			return writer;
+			return GetRawWriter( type );
 		}
 
 		static readonly ConcurrentDictionaryCustom<Type, object> TypeToRawWriterImpl = new ConcurrentDictionaryCustom<Type, object>();
@@ -205,9 +201,7 @@ namespace Json.Core.Writers
 
         static Action<TextBuffer, object> MakeRawWriter( Type type )
         {
-            Type underlyingType = Nullable.GetUnderlyingType( type );
-            bool nullable = (underlyingType != null);
-            if( nullable )
+            if( Nullable.GetUnderlyingType( type ) != null )
                 throw new ArgumentException( "Nullable type must be processed by JSON non raw writer" );
 
             Action<TextBuffer, object> writer = null;
@@ -242,11 +236,11 @@ namespace Json.Core.Writers
                     || type == typeof( ushort )
                     || type == typeof( uint )
                     || type == typeof( ulong ) )
-                    writer = new Action<TextBuffer, object>( NumberContract.WriteInt<object> );
+                    writer = NumberContract.WriteInt<object>;
 
                 else if( type == typeof( double )
                     || type == typeof( float ) )
-                    writer = new Action<TextBuffer, object>( NumberContract.WriteDouble<object> );
+                    writer = NumberContract.WriteDouble<object>;
 
                 else if( type == typeof( decimal ) )
                     writer = ( json, obj ) => NumberContract.WriteDecimal( json, ( decimal )obj );
