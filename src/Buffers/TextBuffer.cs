@@ -373,9 +373,7 @@ namespace Json.Buffers
                 throw new ObjectDisposedException(nameof(TextBuffer));
 
             // Length grows before the chunk is ensured, so cursor holds the slot being written.
-            var newLength = _length + 1;
-            var cursor = _length;
-            _length = newLength;
+            var cursor = _length++;
 
             var iChunk = cursor / ChunkSize;
             EnsureChunk(iChunk);

@@ -130,9 +130,7 @@ namespace Json.Buffers
 
         public TextBufferA Append(char ch)
         {
-            var newLength = _length + 1;
-            var cursor = _length;
-            _length = newLength;
+            var cursor = _length++;
 
             // Length is raised first so EnsureCapacity receives the size needed.
             EnsureCapacity(_length);
