@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace Json.Buffers
 {
-    // Keeps pool of char[] reusable chunk, each of size having 2048 elements
+    // Keeps a pool of reusable char[] chunks, each of TextBuffer.ChunkSize chars
     public static class TextChunkPool
     {
         /// <summary>

@@ -357,7 +357,7 @@ namespace Json.Core.Utils
                 // clashing with a field throws.
                 if (setters.ContainsKey(name))
                 {
-                    // Ambigous JSON and or CLR name
+                    // Ambiguous JSON and/or CLR name
                     throw new JsonException(
                         String.Format("Found ambigous JSON name '{0}' in the type {1} on field setter generation",
                                       name, type.FullName));
@@ -388,7 +388,7 @@ namespace Json.Core.Utils
 
                 if (setters.ContainsKey(name))
                 {
-                    // Ambigous JSON and or CLR name
+                    // Ambiguous JSON and/or CLR name
                     throw new JsonException(
                         String.Format("Found ambigous JSON name '{0}' in the type {1} on property setter generation",
                                       name, type.FullName));
@@ -468,7 +468,7 @@ namespace Json.Core.Utils
 
                 if (!registeredNames.Add(name))
                 {
-                    // Ambigous JSON and or CLR name
+                    // Ambiguous JSON and/or CLR name
                     throw new JsonException(
                         String.Format("Found ambigous JSON name '{0}' in the type {1} on field getter generation",
                                       name, type.FullName));
@@ -513,7 +513,7 @@ namespace Json.Core.Utils
 
                 if (!registeredNames.Add(name))
                 {
-                    // Ambigous JSON and or CLR name
+                    // Ambiguous JSON and/or CLR name
                     throw new JsonException(
                         String.Format("Found ambigous JSON name '{0}' in the type {1} on property getter generation",
                                       name, type.FullName));
