@@ -355,13 +355,7 @@ namespace Json.Core.Writers
             if( writer == null )
                 throw new JsonException( "Unable to generate JSON writer for unsupported type " + type.FullName, null );
 
-            // Every cached writer must have the uniform signature, because callers cast the cached
-            // objects to it.
-            Action<StringBuilder, object> genWriter = writer as Action<StringBuilder, object>;
-            if( genWriter == null )
-                throw new JsonException( "Invalid JSON writer was generated for type " + type.FullName, null );
-
-            return genWriter;
+            return writer;
         }
     }
 }

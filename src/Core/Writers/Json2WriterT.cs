@@ -274,14 +274,7 @@ namespace Json.Core.Writers
             if( writer == null )
                 throw new JsonException( "Unable to generate JSON writer for unsupported type " + type.FullName, null );
 
-            // Only delegates whose type is exactly Action<TextBuffer, object> pass this check; any
-            // other shape raises an invalid-writer error.
-            Action<TextBuffer, object> genWriter = writer as Action<TextBuffer, object>;
-
-            if( genWriter == null )
-                throw new JsonException( "Invalid JSON writer was generated for type " + type.FullName, null );
-
-            return genWriter;
+            return writer;
         }
     }
 }
